@@ -65,12 +65,12 @@ static char *find(char *text, const char *section, const char *key, char *buf,
             inSection = strcasecmp(trim(name + 1), section) == 0;
             if (inSection)
                 *end = p;
-        } else if (inSection && *name != ';' && (eq = strchr(name, '='))) {
-            *eq = 0;
-            if (strcasecmp(trim(name), key) == 0)
-                return trim(eq + 1);
-            *end = p;
         } else if (inSection && *name) {
+            if (*name != ';' && (eq = strchr(name, '='))) {
+                *eq = 0;
+                if (strcasecmp(trim(name), key) == 0)
+                    return trim(eq + 1);
+            }
             *end = p;
         }
     }
