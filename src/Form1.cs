@@ -180,17 +180,17 @@ namespace Update2
         }
 
         /// <summary>
-        /// Any failure to open counts as in use, not only a sharing lock. This includes a missing
-        /// file or denied access.
+        /// An IOException on opening, such as a sharing lock or a missing file, counts as in use.
+        /// Denied access throws to the caller.
         /// </summary>
         private bool isFileUsed(string targetFile) {
             bool result = true;
             FileStream fileStream = null;
             try {
-                fileStream = File.Open(targetFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+                fileStream = File.Open(targetFile, FileMode.Open, FileAccess.Read, FileShare.None);
                 result = false;
             }
-            catch { }
+            catch (IOException) { }
             finally {
                 if (fileStream != null)
                 {

@@ -70,6 +70,18 @@ blocked_library() {
     expect "Client.exe started" started
 }
 
+read_only_library() {
+    stage SharpZipLib.dll
+    chattr +i config/SharpZipLib.dll
+    client
+    needstart 1
+    update2 8
+    chattr -i config/SharpZipLib.dll
+    expect "exit code 0" [ "$code" = 0 ]
+    expect "SharpZipLib.dll swapped" grep -qx new SharpZipLib.dll
+    expect "Client.exe started" started
+}
+
 blocked_updater() {
     blocked Update.exe
     client
@@ -82,7 +94,7 @@ blocked_updater() {
     expect "NeedStart still 1" grep -qx 'NeedStart=1' config/tmpversion.ini
 }
 
-for t in full_run needstart_other_than_1 running_updater_killed blocked_library blocked_updater; do
+for t in full_run needstart_other_than_1 running_updater_killed blocked_library read_only_library blocked_updater; do
     why=""
     dir=$(mktemp -d) && mkdir "$dir/config" && cd "$dir"
     $t
