@@ -121,9 +121,10 @@ namespace Update2
                         File.Delete(targetFile);
                     }
                 } catch (Exception ex) {
-                    // Only a failed Update.exe swap shows a message box. The return skips reading
-                    // settings, the restart and the NeedStart reset.
+                    // Only a failed Update.exe swap shows a message box. The form closes, and the
+                    // return skips reading settings, the restart and the NeedStart reset.
                     DoFileCopyEx(targetFile, ex, true);
+                    this.Close();
                     return;
                 }
                 #endregion

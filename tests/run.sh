@@ -87,7 +87,7 @@ blocked_updater() {
     client
     needstart 1
     update2 8
-    expect "stays open" [ "$code" = 124 ]
+    expect "closes" [ "$code" = 0 ]
     expect "exception logged" grep -q 'Form1.FileCopy' Log/exceptionLogUpdate2.txt
     expect "config/Update.exe kept" [ -e config/Update.exe ]
     expect "no restart" not_started
