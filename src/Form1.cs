@@ -167,8 +167,9 @@ namespace Update2
             }
             catch (Exception ex)
             {
-                // An exception here also skips the NeedStart reset and Close.
+                // An exception here also skips the NeedStart reset.
                 this.logException(ex);
+                this.Close();
             }
         }
 

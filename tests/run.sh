@@ -43,6 +43,15 @@ needstart_other_than_1() {
     expect ".exe not added twice" grep -q '启动程序名称：Client.exe$' Log/operationFileUpdate2.txt
 }
 
+client_not_startable() {
+    client
+    chmod -x Client.exe
+    needstart 1
+    update2 8
+    expect "closes" [ "$code" = 0 ]
+    expect "exception logged" grep -q 'Process.Start' Log/exceptionLogUpdate2.txt
+}
+
 running_updater_killed() {
     cp /bin/sleep Update.exe
     ./Update.exe 300 & pid=$!
@@ -94,7 +103,7 @@ blocked_updater() {
     expect "NeedStart still 1" grep -qx 'NeedStart=1' config/tmpversion.ini
 }
 
-for t in full_run needstart_other_than_1 running_updater_killed blocked_library read_only_library blocked_updater; do
+for t in full_run needstart_other_than_1 client_not_startable running_updater_killed blocked_library read_only_library blocked_updater; do
     why=""
     dir=$(mktemp -d) && mkdir "$dir/config" && cd "$dir"
     $t
