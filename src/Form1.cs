@@ -140,9 +140,9 @@ namespace Update2
                 if (!string.IsNullOrEmpty(mExeName)) {
                     mainExeName = mExeName;
                 }
-                // The check is case-sensitive: "CybeRaV2" becomes "CybeRaV2.exe", and
-                // "Main.EXE" becomes "Main.EXE.exe".
-                if (mainExeName.IndexOf(".exe") < 0) {
+                // The check ignores case: "CybeRaV2" becomes "CybeRaV2.exe", and "Main.EXE"
+                // stays as it is.
+                if (mainExeName.ToUpper().IndexOf(".EXE") < 0) {
                     mainExeName += ".exe";
                 }
                 logOperation("启动程序名称：" + mainExeName);
