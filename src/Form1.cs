@@ -41,27 +41,6 @@ namespace Update2
             try {
                 
                 Thread.Sleep(1000);
-                //首先关闭升级程序
-                Process[] progs = Process.GetProcesses();
-                if (progs != null && progs.Length != 0) {
-                    try {
-                        // If one Kill throws, the loop ends and the remaining processes are not
-                        // checked.
-                        for (int p = progs.Length - 1; p >= 0; p--) {
-                            // Process names carry no extension, so both sides are compared without
-                            // it and in upper case.
-                            if (progs[p].ProcessName.ToUpper() == Path.GetFileNameWithoutExtension(updExeName).ToUpper())
-                            {
-                                progs[p].Kill();
-                            }
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        logOperation("更新程序关闭错误：" + ex.Message);
-                    }
-                }
-
                 //设置日志保存
                 string logpath = System.IO.Directory.GetCurrentDirectory() + "\\Log\\";
                 if (!Directory.Exists(logpath)) {
@@ -71,6 +50,26 @@ namespace Update2
                 string logOperationFileName = logpath + "\\operationFileUpdate2.txt";
                 exceptionLog = new WriteLog(logExceptionFileName, 11);
                 operationLog = new WriteLog(logOperationFileName, 11);
+
+                //首先关闭升级程序
+                Process[] progs = Process.GetProcesses();
+                if (progs != null && progs.Length != 0) {
+                    // A Kill that throws is logged, and the remaining processes are still checked.
+                    for (int p = progs.Length - 1; p >= 0; p--) {
+                        try {
+                            // Process names carry no extension, so both sides are compared without
+                            // it and in upper case.
+                            if (progs[p].ProcessName.ToUpper() == Path.GetFileNameWithoutExtension(updExeName).ToUpper())
+                            {
+                                progs[p].Kill();
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            logOperation("更新程序关闭错误：" + ex.Message);
+                        }
+                    }
+                }
                 
 
                 this.Visible = false;
