@@ -212,7 +212,7 @@ namespace Update2
                 StringBuilder temp = new StringBuilder(255);
                 // The buffer holds 254 characters plus the terminator, so longer values are cut. A
                 // missing key returns the default "".
-                int i = GetPrivateProfileString(Section, Key, "", temp, 255, filePath);
+                GetPrivateProfileString(Section, Key, "", temp, 255, filePath);
                 return temp.ToString();
             }
             catch (Exception) {
