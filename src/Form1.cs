@@ -77,52 +77,52 @@ namespace Update2
                 #region 复制sharpziplib的dll文件
 
                 #region 替换ICSharpCode.SharpZipLib.dll
-                string targetFile = s + "\\config\\ICSharpCode.SharpZipLib.dll";//文件
+                string sourceFile = s + "\\config\\ICSharpCode.SharpZipLib.dll";//文件
                 try {
-                    if (File.Exists(targetFile) == true)
+                    if (File.Exists(sourceFile) == true)
                     {
                         logOperation("准备ICSharpCode.SharpZipLib.dll文件");
                         // Waits in 100 ms steps until the config copy can be opened exclusively.
                         // Only the source is checked, so a locked destination throws from
                         // File.Copy.
-                        FileCopy(targetFile, s + "\\ICSharpCode.SharpZipLib.dll", true);
+                        FileCopy(sourceFile, s + "\\ICSharpCode.SharpZipLib.dll", true);
                         // The source is deleted only after a successful copy, so a failed copy
                         // leaves it in config for the next run.
-                        File.Delete(targetFile);
+                        File.Delete(sourceFile);
                     }
                 } catch (Exception ex) {
                     // A library that fails to copy is only logged, and the update carries on.
-                    DoFileCopyEx(targetFile, ex, false);
+                    DoFileCopyEx(sourceFile, ex, false);
                 }
                 #endregion
 
                 #region  替换SharpZipLib.dll
                 try {
-                    targetFile = s + "\\config\\SharpZipLib.dll";
-                    if (File.Exists(targetFile) == true)
+                    sourceFile = s + "\\config\\SharpZipLib.dll";
+                    if (File.Exists(sourceFile) == true)
                     {
                         logOperation("准备SharpZipLib.dll文件");
-                        FileCopy(targetFile, s + "\\SharpZipLib.dll", true);
-                        File.Delete(targetFile);
+                        FileCopy(sourceFile, s + "\\SharpZipLib.dll", true);
+                        File.Delete(sourceFile);
                     }
                 } catch (Exception ex) {
-                    DoFileCopyEx(targetFile, ex, false);
+                    DoFileCopyEx(sourceFile, ex, false);
                 }
                 #endregion
 
                 #region 替换Update.exe
                 try {
-                    targetFile = s + "\\config\\Update.exe";
-                    if (File.Exists(targetFile) == true)
+                    sourceFile = s + "\\config\\Update.exe";
+                    if (File.Exists(sourceFile) == true)
                     {
                         logOperation("准备Update.exe文件");
-                        FileCopy(targetFile, s + "\\Update.exe", true);
-                        File.Delete(targetFile);
+                        FileCopy(sourceFile, s + "\\Update.exe", true);
+                        File.Delete(sourceFile);
                     }
                 } catch (Exception ex) {
                     // Only a failed Update.exe swap shows a message box. The form closes, and the
                     // return skips reading settings, the restart and the NeedStart reset.
-                    DoFileCopyEx(targetFile, ex, true);
+                    DoFileCopyEx(sourceFile, ex, true);
                     this.Close();
                     return;
                 }
@@ -172,12 +172,12 @@ namespace Update2
             }
         }
 
-        private void FileCopy(string targetFile, string destFile, bool isOverWrite) {
-            while (isFileUsed(targetFile))
+        private void FileCopy(string sourceFile, string destFile, bool isOverWrite) {
+            while (isFileUsed(sourceFile))
             {
                 Thread.Sleep(100);
             }
-            File.Copy(targetFile, destFile, isOverWrite);
+            File.Copy(sourceFile, destFile, isOverWrite);
         }
 
         /// <summary>
