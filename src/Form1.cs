@@ -146,9 +146,9 @@ namespace Update2
                 }
                 logOperation("启动程序名称：" + mainExeName);
 
-                string sUpdateNow = IniReadValue("Version", "NeedStart",  TmpVersionFile);
+                string needStart = IniReadValue("Version", "NeedStart",  TmpVersionFile);
                 // Only the exact value "1" starts the client. A missing key or file reads as "".
-                if (sUpdateNow == "1") {
+                if (needStart == "1") {
                     needStartClient = true;
                     logOperation("确认启动");
                 }
